@@ -217,7 +217,7 @@ namespace ElteNo
         {
             // The COM class for the HID board is created from its CLSID. Only one client is served
             // before the process ends.
-            StartServer((HIDmicro)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("B7989B3E-1466-40EC-A0AF-2DA8BCF7A91C"))));
+            StartServer((HIDmicro)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("B7989B3E-1466-40EC-A0AF-2DA8BCF7A91C")) ?? typeof(HIDmicroClass)));
         }
 
         /// <summary>
