@@ -1,7 +1,8 @@
 /*
  * Stand-in for Windows' MessageBox from User32.dll, for machines without Windows. It shows the
  * box on the console instead: the caption, then the text, and answers as if OK was pressed.
- * The strings come as UTF-16 (CharSet.Unicode) and are printed as UTF-8.
+ * The strings come as UTF-16 (CharSet.Unicode) and are printed as UTF-8, one
+ * unit at a time.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -12,19 +13,13 @@ static void print_utf16(const uint16_t *s)
 {
     for (; s && *s; ++s)
     {
-        uint32_t c = *s;
-        /* A surrogate pair makes one code point above the basic plane. */
-        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++s - 0xDC00);
-
+        unsigned c = *s;
         if (c < 0x80)
             putchar(c);
         else if (c < 0x800)
             printf("%c%c", 0xC0 | c >> 6, 0x80 | (c & 0x3F));
-        else if (c < 0x10000)
-            printf("%c%c%c", 0xE0 | c >> 12, 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
         else
-            printf("%c%c%c%c", 0xF0 | c >> 18, 0x80 | (c >> 12 & 0x3F), 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
+            printf("%c%c%c", 0xE0 | c >> 12, 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
     }
     putchar('\n');
 }
