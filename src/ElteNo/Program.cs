@@ -397,10 +397,10 @@ namespace ElteNo
         /// <param name="width">The number of bits in the mask.</param>
         /// <param name="invert_mask">Whether the mask should be inverted or not (if true, only the original_value without the mask will be returned).</param>
         /// <returns>The masked value.</returns>
-        static uint vMaskThenReturn(uint original_value, byte offset, byte width, bool invert_mask)
+        static ulong vMaskThenReturn(ulong original_value, byte offset, byte width, bool invert_mask)
         {
-            uint mask = 0;
-            // Builds a run of width ones. Example: width 3, offset 2 gives 0b11100. A width of 32
+            ulong mask = 0;
+            // Builds a run of width ones. Example: width 3, offset 2 gives 0b11100. A width of 64
             // or more fills the whole mask.
             for (int i = 0; i < width; i++)
             {
@@ -412,11 +412,11 @@ namespace ElteNo
             return original_value & (invert_mask ? ~mask : mask);
         }
 
-        static uint vMaskThenReturnNewValue(uint original_value, byte offset, byte width, uint new_non_offset_data)
+        static ulong vMaskThenReturnNewValue(ulong original_value, byte offset, byte width, ulong new_non_offset_data)
         {
             // Clears the field, then ORs in the new data shifted to the offset. The data is not
             // masked here, so callers must keep it within width bits.
-            return (original_value & vMaskThenReturn(0xFFFFFFFF, offset, width, true)) | new_non_offset_data << offset;
+            return (original_value & vMaskThenReturn(0xFFFFFFFFFFFFFFFF, offset, width, true)) | new_non_offset_data << offset;
         }
 
 
@@ -1027,7 +1027,7 @@ namespace ElteNo
                                 int regWrite_arr_len = (startBitPos + bitFieldWidth + (regWidth_Unit * 8 - 1)) / (8 * regWidth_Unit) * regWidth_Unit;
                                 Array val = Array.CreateInstance(typeof(Int32), regWrite_arr_len);
 
-                                uint newBuf = 0;
+                                ulong newBuf = 0;
                                 int resp = (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS;
 
                                 /*Do more check for single register field read-modify-write*/
@@ -1046,8 +1046,8 @@ namespace ElteNo
                                     {
                                         uint val_as_uint = (uint)(((int)val.GetValue(i)) & 0xFF);
                                         // Packs the bytes read little-endian into newBuf: byte i
-                                        // lands at bits 8*i..8*i+7. newBuf is 32 bits wide, so
-                                        // only the first four bytes can hold data.
+                                        // lands at bits 8*i..8*i+7. newBuf is 64 bits wide, so a
+                                        // field of up to 32 bits holds at any start bit 0-31.
                                         newBuf = vMaskThenReturnNewValue(newBuf, (byte)(i << 3), 8, val_as_uint);
                                     }
                                 }
@@ -1058,7 +1058,7 @@ namespace ElteNo
                                     // that the count in column 1 covers. Columns 8 onward hold the
                                     // value, least significant byte first.
                                     int val_len = Convert.ToInt32(data_args[1], 16) - 6;
-                                    uint bit_pattern = 0;
+                                    ulong bit_pattern = 0;
 
                                     for (int i = 0; i < val_len; ++i)
                                     {
@@ -1093,7 +1093,7 @@ namespace ElteNo
 
                                         // Extracts the field and moves it down to bit 0. Example:
                                         // newBuf 0xA1, start 4, width 4 gives 0x0A.
-                                        uint val_as_uint32 = vMaskThenReturn(newBuf, startBitPos, bitFieldWidth, false) >> startBitPos;
+                                        uint val_as_uint32 = (uint)(vMaskThenReturn(newBuf, startBitPos, bitFieldWidth, false) >> startBitPos);
                                         // Width rounded up to whole bytes. Example: width 12 sends
                                         // 2 bytes, least significant first.
                                         int bitFieldWidth_ByteCount = (bitFieldWidth + 7) / 8;

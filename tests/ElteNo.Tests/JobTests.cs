@@ -118,6 +118,18 @@ namespace ElteNo.Tests
         }
 
         [Fact]
+        public void I2cFieldAcrossFiveRegisters()
+        {
+            using var terminal = Connect();
+            Assert.Equal("1E;00", terminal.Ask("1E;0A;00;50;30;00;20;01;11;22;33;44"));
+            Assert.Equal("1E;00", terminal.Ask("1E;07;00;50;34;00;08;01;55"));
+            Assert.Equal("1D;00;21;32;43;54", terminal.Ask("1D;06;00;50;30;04;20;01"));
+            Assert.Equal("1E;00", terminal.Ask("1E;0A;00;50;30;04;20;01;21;32;43;54"));
+            Assert.Equal("1D;00;55", terminal.Ask("1D;06;00;50;34;00;08;01"));
+            terminal.Exit();
+        }
+
+        [Fact]
         public void I2cNackStatusIsPassedBack()
         {
             using var terminal = Connect();
