@@ -792,7 +792,7 @@ namespace ElteNo
                                                     // per request, and only if some config parameter is
                                                     // present, so settings the request omits keep their
                                                     // current values.
-                                                    resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cconfig(ref i2cReadStartType, ref i2cPseudoRandomRead, ref i2cExternClockHold));
+                                                    if (resp == (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS) resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cconfig(ref i2cReadStartType, ref i2cPseudoRandomRead, ref i2cExternClockHold));
                                                     isI2cConfigAlreadyChecked = true;
                                                 }
 
@@ -827,7 +827,7 @@ namespace ElteNo
                                                     // The frequency is fetched once so that the code can
                                                     // tell whether a new frequency differs before
                                                     // writing it.
-                                                    resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cfrequency(ref i2cFreqKhz));
+                                                    if (resp == (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS) resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cfrequency(ref i2cFreqKhz));
                                                     isI2cFreqAlreadyFetched = true;
                                                 }
 
@@ -931,7 +931,7 @@ namespace ElteNo
                                             {
                                                 if (!isI2cConfigAlreadyChecked)
                                                 {
-                                                    resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cconfig(ref i2cReadStartType, ref i2cPseudoRandomRead, ref i2cExternClockHold));
+                                                    if (resp == (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS) resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cconfig(ref i2cReadStartType, ref i2cPseudoRandomRead, ref i2cExternClockHold));
                                                     isI2cConfigAlreadyChecked = true;
                                                 }
 
@@ -963,7 +963,7 @@ namespace ElteNo
                                             {
                                                 if (!isI2cFreqAlreadyFetched)
                                                 {
-                                                    resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cfrequency(ref i2cFreqKhz));
+                                                    if (resp == (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS) resp = vConvertToProtocolStatusID(hid.selvotia_getI2Cfrequency(ref i2cFreqKhz));
                                                     isI2cFreqAlreadyFetched = true;
                                                 }
 
