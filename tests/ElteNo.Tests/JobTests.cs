@@ -109,18 +109,11 @@ namespace ElteNo.Tests
         }
 
         [Fact]
-        public void I2cFieldAcrossTwoRegisters()
+        public void I2cFieldAcrossTwoAndFiveRegisters()
         {
             using var terminal = Connect();
             Assert.Equal("1E;00", terminal.Ask("1E;08;00;50;20;00;10;01;34;12"));
             Assert.Equal("1D;00;23", terminal.Ask("1D;06;00;50;20;04;08;01"));
-            terminal.Exit();
-        }
-
-        [Fact]
-        public void I2cFieldAcrossFiveRegisters()
-        {
-            using var terminal = Connect();
             Assert.Equal("1E;00", terminal.Ask("1E;0A;00;50;30;00;20;01;11;22;33;44"));
             Assert.Equal("1E;00", terminal.Ask("1E;07;00;50;34;00;08;01;55"));
             Assert.Equal("1D;00;21;32;43;54", terminal.Ask("1D;06;00;50;30;04;20;01"));
