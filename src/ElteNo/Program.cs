@@ -112,7 +112,7 @@ namespace ElteNo
                         }
                         else
                         {
-                            ret += ((Object)arg).ToString();
+                            ret += arg.ToString();
                         }
 
                         number_of_args--;
@@ -310,17 +310,17 @@ namespace ElteNo
         {
             int connection_status = 0;
             // If the board is already connected, nothing else happens and success is reported.
-            if (!((_HIDmicro)hid).selvotia_isConnected(ref connection_status))
+            if (!hid.selvotia_isConnected(ref connection_status))
             {
                 /* Open the selvotia  - the call's return value is used as an error code.*/
                 int hid_api_status_id = 0;
-                int selvotia_status_id = vConvertToProtocolStatusID(((_HIDmicro)hid).selvotia_connect(ref hid_api_status_id));
+                int selvotia_status_id = vConvertToProtocolStatusID(hid.selvotia_connect(ref hid_api_status_id));
 
                 if (selvotia_status_id == (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS)
                 {
                     /* Check if selvotia connection was successful. */
                     connection_status = 0;
-                    if (((_HIDmicro)hid).selvotia_isConnected(ref connection_status))
+                    if (hid.selvotia_isConnected(ref connection_status))
                     {
                         // Toggle the LEDs on the selvotia by first reading the state and then writing the inverse.
                         byte ledGreen = 0;
@@ -352,7 +352,7 @@ namespace ElteNo
         {
             int dll_api_ret_val = 0;
             int connection_status = 0;
-            if (((_HIDmicro)hid).selvotia_isConnected(ref connection_status))
+            if (hid.selvotia_isConnected(ref connection_status))
             {
                 dll_api_ret_val = hid.selvotia_close();
             }
@@ -382,8 +382,8 @@ namespace ElteNo
             // ePROTOCOL member or the lookup throws.
             foreach (int protocol_element in Enum.GetValues(typeof(Shared.ePROTOCOL)))
             {
-                vSendMsg(handler, protocol_elements[(int)protocol_element]);
-                if (vReadMsg(handler).Equals(protocol_elements[(int)protocol_element])) msgCount++;
+                vSendMsg(handler, protocol_elements[protocol_element]);
+                if (vReadMsg(handler).Equals(protocol_elements[protocol_element])) msgCount++;
             }
 
             return msgCount;
@@ -487,7 +487,7 @@ namespace ElteNo
                                 byte DLLVersion_Major = 0, DLLVersion_Minor = 0;
                                 int DLLVersion_PatchNumber = 0;
                                 byte DLL_APIversion_Major = 0, DLL_APIversion_Minor = 0;
-                                ((_HIDmicro)hid).selvotia_getDLLVersion(ref DLLVersion, ref DLLVersion_Major, ref DLLVersion_Minor,
+                                hid.selvotia_getDLLVersion(ref DLLVersion, ref DLLVersion_Major, ref DLLVersion_Minor,
                                     ref DLLVersion_PatchNumber, ref DLL_APIversion_Major,
                                     ref DLL_APIversion_Minor);
 
@@ -1035,7 +1035,7 @@ namespace ElteNo
 
                                 if(! isSingleByteDataFieldWriteOperation)
                                 {
-                                    resp = vConvertToProtocolStatusID(((_HIDmicro)hid).selvotia_readI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
+                                    resp = vConvertToProtocolStatusID(hid.selvotia_readI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
                                     if (resp != (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS)
                                     {
                                         vSendMsg(handler, Shared.GetFormatedMsg(protFromKey, new List<object>() { (byte)resp }, cmd_separator));
@@ -1080,7 +1080,7 @@ namespace ElteNo
                                         newBuf >>= 8;
                                     }
 
-                                    resp = vConvertToProtocolStatusID(((_HIDmicro)hid).selvotia_writeI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
+                                    resp = vConvertToProtocolStatusID(hid.selvotia_writeI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
                                     vSendMsg(handler, Shared.GetFormatedMsg(protFromKey, new List<object>() { (byte)resp }, cmd_separator));
                                 }
                                 else
