@@ -270,7 +270,7 @@ namespace ElteNo
             // each one back exactly. Any mismatch drops the connection.
             if (vSendProtocolElements(handler, ProtocolElements) != ProtocolElements.Count)
             {
-                MessageBox((IntPtr)null, "Socket protocol transaction error at server! Please try again.", "Error", 0);
+                MessageBox(IntPtr.Zero, "Socket protocol transaction error at server! Please try again.", "Error", 0);
                 vCloseConnection(handler, hid);
                 return (int)Shared.ePROTOCOL.eSTATUS_PROTOCOL_TRANSACTION_ERROR;
             }
@@ -416,7 +416,7 @@ namespace ElteNo
         {
             // Clears the field, then ORs in the new data shifted to the offset. The data is not
             // masked here, so callers must keep it within width bits.
-            return (original_value & vMaskThenReturn(0xFFFFFFFFFFFFFFFF, offset, width, true)) | new_non_offset_data << offset;
+            return (original_value & vMaskThenReturn(ulong.MaxValue, offset, width, true)) | new_non_offset_data << offset;
         }
 
 
@@ -530,10 +530,9 @@ namespace ElteNo
                         case Shared.ePROTOCOL.eCMD_SET_LED:
                             {
                                 byte ledMode = Convert.ToByte(data_args[2], 16);
-                                // Bit 1 of the mode sets green and bit 0 sets red, matching
-                                // LED_MODE_GREEN_ON=2 and LED_MODE_RED_ON=1.
-                                byte isLedGreenOn = ((ledMode & 2) == 0 ? (byte)0 : (byte)1);
-                                byte isLedRedOn = ((ledMode & 1) == 0 ? (byte)0 : (byte)1);
+                                // Bit 1 of the mode sets green and bit 0 sets red.
+                                byte isLedGreenOn = ((ledMode & Shared.LED_MODE_GREEN_ON) == 0 ? (byte)0 : (byte)1);
+                                byte isLedRedOn = ((ledMode & Shared.LED_MODE_RED_ON) == 0 ? (byte)0 : (byte)1);
 
                                 int selvotia_status_id = vConvertToProtocolStatusID(hid.selvotia_setLED(isLedGreenOn, isLedRedOn));
 
