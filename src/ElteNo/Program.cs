@@ -439,9 +439,7 @@ namespace ElteNo
                 Console.WriteLine("Waiting for a connection...");
                 // Only one connection is accepted. When the loop or init ends, the server stops.
                 var handler = listener_socket.Accept();
-                string connectionStatus = "IP: {0}, Port:{1} is connected.";
-                int port = Shared.PORT;
-                Console.WriteLine(String.Format(connectionStatus, ipAddr.ToString(), port.ToString()));
+                Console.WriteLine(String.Format("IP: {0}, Port:{1} is connected.", ipAddr.ToString(), Shared.PORT.ToString()));
 
                 int handler_init_res = vInit(handler, hid);
                 if (handler_init_res == (int)Shared.ePROTOCOL.eSTATUS_PROTOCOL_TRANSACTION_ERROR)
@@ -468,11 +466,11 @@ namespace ElteNo
                     {
                         // The first column is the command id in hex. Anything that does not parse
                         // falls through to the exit check or the echo below the switch.
-                        port = Convert.ToInt32(data_args[0], 16);
+                        int commandId = Convert.ToInt32(data_args[0], 16);
 
                         // TryParse on the decimal text also accepts numbers that no enum member
                         // uses. Such values match no case and get echoed.
-                        Enum.TryParse(port.ToString(), out protFromKey);
+                        Enum.TryParse(commandId.ToString(), out protFromKey);
                     }
                     catch (Exception)
                     {
@@ -1121,7 +1119,7 @@ namespace ElteNo
                     }
                     else
                     {
-                        vSendMsg(handler, String.Format("{0}", data_recv));  //Echo command
+                        vSendMsg(handler, data_recv);  //Echo command
                     }
                 }
             }
