@@ -1015,7 +1015,7 @@ namespace ElteNo
                                 // A single register address is passed through a COM SAFEARRAY of
                                 // Int32.
                                 int[] i2cRegisters = { i2cRegister };
-                                Array major_reg = toRefArr(i2cRegisters);
+                                Array i2cRegisterRefArr = toRefArr(i2cRegisters);
 
                                 // Byte count of the register window, rounded up to whole register
                                 // units. Example: start bit 4, width 12, 1-byte unit gives
@@ -1032,7 +1032,7 @@ namespace ElteNo
 
                                 if(! isSingleByteDataFieldWriteOperation)
                                 {
-                                    resp = vConvertToProtocolStatusID(hid.selvotia_readI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
+                                    resp = vConvertToProtocolStatusID(hid.selvotia_readI2C(i2cAddress, (byte)val.Length, 1, ref val, ref i2cRegisterRefArr, false));
                                     if (resp != (int)Shared.ePROTOCOL.eSTATUS_HID_SUCCESS)
                                     {
                                         vSendMsg(handler, Shared.GetFormatedMsg(protFromKey, new List<object>() { (byte)resp }, cmd_separator));
@@ -1077,7 +1077,7 @@ namespace ElteNo
                                         newBuf >>= 8;
                                     }
 
-                                    resp = vConvertToProtocolStatusID(hid.selvotia_writeI2C(i2cAddress, (byte)val.Length, 1, ref val, ref major_reg, false));
+                                    resp = vConvertToProtocolStatusID(hid.selvotia_writeI2C(i2cAddress, (byte)val.Length, 1, ref val, ref i2cRegisterRefArr, false));
                                     vSendMsg(handler, Shared.GetFormatedMsg(protFromKey, new List<object>() { (byte)resp }, cmd_separator));
                                 }
                                 else
